@@ -165,7 +165,7 @@ namespace Quicker
 			}
 		}
 
-		static async Task<bool> testAuthAsync()
+		internal static async Task<bool> testAuthAsync()
 		{
 			try
 			{
