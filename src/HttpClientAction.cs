@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -135,7 +136,7 @@ namespace Quicker
 			return gdriveDriveLetter;
 		}
 
-		private static readonly Uri serviceUri = new Uri("https://app.filedesk.example/");
+		private static readonly Uri serviceUri = new Uri(ConfigurationManager.AppSettings["serviceUri"]);
 
 		private static CookieContainer cookieContainer { get; set; } = new CookieContainer();
 
@@ -154,7 +155,8 @@ namespace Quicker
 					var loaded = new CookieContainer();
 					foreach (var cookie in cookies ?? new List<Cookie>())
 					{
-						loaded.Add(cookie);
+						// added anew for the host that set it: read back, its Port is "" and it is never sent
+						loaded.Add(new UriBuilder(serviceUri.Scheme, cookie.Domain).Uri, new Cookie(cookie.Name, cookie.Value, cookie.Path) { Expires = cookie.Expires });
 					}
 					cookieContainer = loaded;
 				}
@@ -173,7 +175,7 @@ namespace Quicker
 				using (var hc = new HttpClient(handler1))
 				{
 					Log.Info("check if have auth...");
-					var json = await hc.GetStringAsync("https://app.filedesk.example/api/is-authenticated");
+					var json = await hc.GetStringAsync(new Uri(serviceUri, "api/is-authenticated"));
 
 					dynamic result = JsonConvert.DeserializeObject(json);
 					dynamic isAuthenticated = result.status == "success";
@@ -345,7 +347,7 @@ namespace Quicker
 			using (var hc = new HttpClient(handler))
 			{
 				var content = new StringContent(json, Encoding.UTF8, "application/json");
-				var result = await hc.PostAsync("https://app.filedesk.example/api/login", content);
+				var result = await hc.PostAsync(new Uri(serviceUri, "api/login"), content);
 				var resultJson = await result.Content.ReadAsStringAsync();
 				dynamic resultJsonObject = JsonConvert.DeserializeObject(resultJson);
 				dynamic response = resultJsonObject.status == "success";
