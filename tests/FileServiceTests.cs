@@ -13,13 +13,14 @@ namespace Quicker.Tests
 	// stubs/FileDesk, built by the README's test command, on the address in app.config.
 	public sealed class FileDesk : IDisposable
 	{
+		public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
 		public readonly Uri Uri = new Uri(ConfigurationManager.AppSettings["serviceUri"]);
 		public readonly string Files = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
 		readonly Process server;
 
 		public FileDesk()
 		{
-			var dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/FileDesk/bin/Debug/net10.0/FileDesk.dll");
+			var dll = Path.Combine(Stubs, "FileDesk/bin/Debug/net10.0/FileDesk.dll");
 			server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Uri.GetLeftPart(UriPartial.Authority)} --accounts ann@example.com:secret --files \"{Files}\" --Logging:LogLevel:Default Warning") { UseShellExecute = false });
 			for (var tries = 0; ; tries++)
 			{
