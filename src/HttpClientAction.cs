@@ -395,7 +395,7 @@ namespace Quicker
 			string filepath = Path.Combine(path, originalName);
 			if (File.Exists(filepath))
 			{
-				string tamplete = Path.Combine(path, Path.GetFileNameWithoutExtension(originalName)) + " ({0})" + Path.GetExtension(originalName);
+				string tamplete = Path.Combine(path, Path.GetFileNameWithoutExtension(originalName)).Replace("{", "{{").Replace("}", "}}") + " ({0})" + Path.GetExtension(originalName).Replace("{", "{{").Replace("}", "}}");
 				int n = 2;
 				while (File.Exists(string.Format(tamplete, n))) { n += 1; };
 
