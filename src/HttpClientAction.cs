@@ -66,18 +66,18 @@ namespace Quicker
 				isDriveLetterMatch = Directory.Exists(Path.Combine($"{regGdriveLetter}:\\", ".shortcut-targets-by-id"));
 			}
 
-			var driveLetters2 = DriveInfo.GetDrives()
+			var fixedDrives = DriveInfo.GetDrives()
 				.Where(di => di.DriveType == DriveType.Fixed && di.IsReady);
 
-			var driveLetters = new List<DriveInfo>();
-			foreach (var drive in driveLetters2)
+			var drivesWithShortcutFolder = new List<DriveInfo>();
+			foreach (var drive in fixedDrives)
 			{
 				if (Directory.Exists(Path.Combine(drive.RootDirectory.ToString(), ".shortcut-targets-by-id")))
 				{
-					driveLetters.Add(drive);
+					drivesWithShortcutFolder.Add(drive);
 				}
 			}
-			isGdriveMatchBasedOnStructure = driveLetters.Count() >= 1;
+			isGdriveMatchBasedOnStructure = drivesWithShortcutFolder.Count() >= 1;
 			var confidence = GdriveDriveConfidence.noMatch;
 
 
@@ -101,7 +101,7 @@ namespace Quicker
 			}
 			var drives = isRegistryMatch && isDriveLetterMatch
 				? new char[] { (char)regGdriveLetter }
-				: driveLetters.Select(di => di.RootDirectory.ToString()[0]).ToArray();
+				: drivesWithShortcutFolder.Select(di => di.RootDirectory.ToString()[0]).ToArray();
 
 			return new GdriveDrive { driveLetters = drives, confidence = confidence };
 		}
@@ -171,8 +171,8 @@ namespace Quicker
 		{
 			try
 			{
-				var handler1 = new HttpClientHandler { CookieContainer = cookieContainer };
-				using (var hc = new HttpClient(handler1))
+				var handler = new HttpClientHandler { CookieContainer = cookieContainer };
+				using (var hc = new HttpClient(handler))
 				{
 					Log.Info("check if have auth...");
 					var json = await hc.GetStringAsync(new Uri(serviceUri, "api/is-authenticated"));
@@ -423,9 +423,9 @@ namespace Quicker
 					return (false, resp);
 				}
 
-				var resp1 = await httpResp.Content.ReadAsStringAsync();
-				Log.Info("upload success , with response: " + resp1);
-				return (true, resp1);
+				var uploadResponse = await httpResp.Content.ReadAsStringAsync();
+				Log.Info("upload success , with response: " + uploadResponse);
+				return (true, uploadResponse);
 			}
 		}
 		public static void OpenFileWithDefaultApp(string filePath)
