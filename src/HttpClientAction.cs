@@ -203,7 +203,7 @@ namespace Quicker
 			return false;
 		}
 
-		static Regex ValidFileName = new Regex("[" + Regex.Escape(String.Concat(Path.GetInvalidFileNameChars())) + "]");
+		static Regex InvalidFileNameChar = new Regex("[" + Regex.Escape(String.Concat(Path.GetInvalidFileNameChars())) + "]");
 
 		static string GetFileName(string fileName)
 		{
@@ -278,10 +278,10 @@ namespace Quicker
 			var drive = getOnedriveDrive(profileId);
 			if (drive.drivePaths.Length == 0) { throw new Exception("Drive not found"); }
 			string rootFolder = null;
-			foreach (var driveLetter in drive.drivePaths)
+			foreach (var drivePath in drive.drivePaths)
 			{
 
-				var candidate = Path.Combine(driveLetter, folderPath);
+				var candidate = Path.Combine(drivePath, folderPath);
 				if (Directory.Exists(candidate))
 				{
 					rootFolder = candidate;
@@ -391,15 +391,15 @@ namespace Quicker
 		}
 		private static string GetNewFileName(string path, string originalName)
 		{
-			originalName = ValidFileName.Replace(originalName, "_");
+			originalName = InvalidFileNameChar.Replace(originalName, "_");
 			string filepath = Path.Combine(path, originalName);
 			if (File.Exists(filepath))
 			{
-				string tamplete = Path.Combine(path, Path.GetFileNameWithoutExtension(originalName)).Replace("{", "{{").Replace("}", "}}") + " ({0})" + Path.GetExtension(originalName).Replace("{", "{{").Replace("}", "}}");
+				string template = Path.Combine(path, Path.GetFileNameWithoutExtension(originalName)).Replace("{", "{{").Replace("}", "}}") + " ({0})" + Path.GetExtension(originalName).Replace("{", "{{").Replace("}", "}}");
 				int n = 2;
-				while (File.Exists(string.Format(tamplete, n))) { n += 1; };
+				while (File.Exists(string.Format(template, n))) { n += 1; };
 
-				filepath = string.Format(tamplete, n);
+				filepath = string.Format(template, n);
 			}
 			return filepath;
 		}
@@ -442,8 +442,8 @@ namespace Quicker
 
 			if (fileName != null && fileName.Length > 0)
 			{
-				var gdriveOpenWithFile = Path.Combine(folderPath, fileName);
-				cmdArgs = "/select,\"" + gdriveOpenWithFile + "\"";
+				var filePath = Path.Combine(folderPath, fileName);
+				cmdArgs = "/select,\"" + filePath + "\"";
 			}
 			else
 			{
