@@ -397,7 +397,7 @@ namespace Quicker
 			{
 				string template = Path.Combine(path, Path.GetFileNameWithoutExtension(originalName)).Replace("{", "{{").Replace("}", "}}") + " ({0})" + Path.GetExtension(originalName).Replace("{", "{{").Replace("}", "}}");
 				int n = 2;
-				while (File.Exists(string.Format(template, n))) { n += 1; };
+				while (File.Exists(string.Format(template, n))) { n += 1; }
 
 				filepath = string.Format(template, n);
 			}
@@ -449,7 +449,7 @@ namespace Quicker
 			{
 				cmdArgs = "\"" + folderPath + "\"" ;
 			}
-			var cmd = Process.Start(new ProcessStartInfo("explorer", cmdArgs));
+			Process.Start(new ProcessStartInfo("explorer", cmdArgs));
 			WindowHelper.FocusMostRecentExplorerWindow();
 		}
 	}
